@@ -9,6 +9,6 @@ public readonly record struct HeartRateReading(
     int BeatsPerMinute,
     int? EnergyExpended,
     int[] RRIntervals,
-    bool IsError,
-    string? Error
+    bool IsError = false,
+    string? Error = null
 );

@@ -98,7 +98,7 @@ namespace HR_OSC_VRChat.Services
         }
 
         /// <summary>
-        /// Raised for every parsed notification and also, with IsStale set and Error filled in,
+        /// Raised for every parsed notification and also, with IsError set and Error filled in,
         /// after each failed connect attempt.
         /// </summary>
         public event EventHandler<HeartRateReading>? HeartRateUpdated;
@@ -168,11 +168,11 @@ namespace HR_OSC_VRChat.Services
                         // retries continue.
                         HeartRateUpdated?.Invoke(this, new HeartRateReading(
                             Flags: HeartRateFlags.None,
-                            ContactStatus: ContactSensorStatus.NoContact,
-                            HeartRateBPM: 0,
+                            Status: ContactSensorStatus.NoContact,
+                            BeatsPerMinute: 0,
                             EnergyExpended: null,
                             RRIntervals: [],
-                            IsStale: true,
+                            IsError: true,
                             Error: exception.Message));
                         WriteBleDiagnostic(
                             $"Retrying after failure. Sequence={connectSequenceNumber}; Attempt={attemptNumber}; " +
@@ -910,11 +910,11 @@ namespace HR_OSC_VRChat.Services
             // interval fields.
             return new HeartRateReading(
                 Flags: flags,
-                ContactStatus: contactStatus,
-                HeartRateBPM: heartRate,
+                Status: contactStatus,
+                BeatsPerMinute: heartRate,
                 EnergyExpended: energyExpended,
                 RRIntervals: fullRRIntervals,
-                IsStale: false,
+                IsError: false,
                 Error: null);
         }
     }
