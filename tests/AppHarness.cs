@@ -36,6 +36,7 @@ internal sealed class AppHarness : IDisposable
     {
         DataHome = Directory.CreateTempSubdirectory("hr-osc-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Store = new SettingsStore();
 
         var settings = AppSettings.CreateDefault();
         settings.VrChatPort = ((IPEndPoint)_vrChat.Client.LocalEndPoint!).Port;
@@ -45,7 +46,7 @@ internal sealed class AppHarness : IDisposable
 
     public string DataHome { get; }
 
-    public SettingsStore Store { get; } = new();
+    public SettingsStore Store { get; }
 
     public RecordingThemeService Themes { get; } = new();
 
