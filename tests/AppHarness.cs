@@ -110,6 +110,34 @@ internal sealed class AppHarness : IDisposable
     }
 
     /// <summary>
+    /// Skips other OSC messages until the expected one arrives; false when it does not.
+    /// </summary>
+    public async Task<bool> ReceivesOscAsync(string expected, double timeoutSeconds = 10)
+    {
+        string? message;
+        while ((message = await ReceiveOscAsync(timeoutSeconds)) is not null)
+        {
+            if (message == expected)
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// The newest activity log, read while the app may still be writing it.
+    /// </summary>
+    public string ReadLog()
+    {
+        var path = Directory.GetFiles(Path.Combine(Store.SettingsDirectory, "logs"), "activity-*.log").Max()!;
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>
     /// Polls until the condition holds, failing after ten seconds.
     /// </summary>
     public static async Task WaitUntil(Func<bool> condition, double timeoutSeconds = 10)

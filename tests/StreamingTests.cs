@@ -1,6 +1,7 @@
 /*
- * The two streaming jobs end to end: readings from the test generator or a paired sensor go out as
- * the two OSC messages and show in the view model.
+ * The streaming jobs end to end: readings from the test generator or a paired sensor go out as the
+ * two OSC messages and show in the view model, through connecting, battery, device list, device
+ * and mode switches, pause and reconnect, and automatic recovery.
  */
 using Xunit;
 
@@ -40,8 +41,168 @@ public sealed class StreamingTests
         Assert.Equal("/avatar/parameters/HRPercent float 0.5", await app.ReceiveOscAsync());
         await AppHarness.WaitUntil(() => viewModel.HeartRateText == "120");
 
+        // Over the range's top the float stays at 1.
+        sensor.Notify(0x06, 0xC8);
+        Assert.Equal("/avatar/parameters/HR int 200", await app.ReceiveOscAsync());
+        Assert.Equal("/avatar/parameters/HRPercent float 1", await app.ReceiveOscAsync());
+
         sensor.Notify(0x04, 0x50);
         Assert.Equal("/avatar/parameters/HR int 0", await app.ReceiveOscAsync());
         await AppHarness.WaitUntil(() => viewModel.ConnectionState == "Waiting for BPM");
+    }
+
+    [Fact]
+    public async Task AFailedConnectShowsAConnectionIssueAndIsRetried()
+    {
+        using var app = new AppHarness();
+        var viewModel = app.Start();
+
+        var initialization = viewModel.InitializeAsync();
+        await AppHarness.WaitUntil(() => viewModel.ConnectionState == "Connection issue");
+        Assert.Equal("ERR", viewModel.HeartRateText);
+
+        var sensor = app.Pair("hr-late", "Late Strap");
+        await initialization.WaitAsync(TimeSpan.FromSeconds(10));
+        sensor.Notify(0x06, 0x5A);
+        Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 90"));
+    }
+
+    [Theory]
+    [InlineData(true, "75%")]
+    [InlineData(false, "N/A")]
+    public async Task BatteryLevelComesOnlyFromTheSameDevicesBatteryService(bool hasBattery, string expected)
+    {
+        using var app = new AppHarness();
+        app.Pair("hr-a", "Alpha", Guid.NewGuid(), hasBattery ? (byte)75 : null);
+        app.Pair("hr-b", "Beta", Guid.NewGuid(), 40);
+        var viewModel = app.Start();
+
+        await viewModel.InitializeAsync();
+
+        Assert.Equal("hr-a", viewModel.SelectedDevice?.Id);
+        await AppHarness.WaitUntil(() => viewModel.BatteryLevelText == expected);
+    }
+
+    [Fact]
+    public async Task DeviceListIsSortedByNameKeepsTheRememberedDeviceAndRefreshes()
+    {
+        using var app = new AppHarness(settings => settings.SelectedBluetoothDeviceId = "hr-z");
+        app.Pair("hr-z", "Zephyr");
+        app.Pair("hr-a", "Alpha");
+        app.Pair("hr-a", "Alpha");
+        var viewModel = app.Start();
+
+        await viewModel.InitializeAsync();
+        Assert.Equal(["Alpha", "Zephyr"], viewModel.AvailableDevices.Select(device => device.Name));
+        Assert.Equal("hr-z", viewModel.SelectedDevice?.Id);
+        Assert.Equal("2 paired heart rate devices found.", viewModel.AvailableDevicesStatus);
+
+        app.Pair("hr-m", "Mistral");
+        viewModel.RefreshDevicesCommand.Execute(null);
+        await AppHarness.WaitUntil(() => viewModel.AvailableDevices.Count == 3);
+        Assert.Equal("Mistral", viewModel.AvailableDevices[1].Name);
+        Assert.Equal("hr-z", viewModel.SelectedDevice?.Id);
+        Assert.False(viewModel.HasUnsavedSettingsChanges);
+    }
+
+    [Fact]
+    public async Task RefreshWithNothingPairedSaysSoAndNamesTheMissingSavedDevice()
+    {
+        using var app = new AppHarness(settings =>
+        {
+            settings.SelectedBluetoothDeviceId = "hr-z";
+            settings.SelectedBluetoothDeviceName = "Zephyr";
+        });
+        var viewModel = app.Start();
+
+        await viewModel.RefreshDevicesAsync();
+
+        Assert.Empty(viewModel.AvailableDevices);
+        Assert.Equal("No paired heart rate devices found.", viewModel.AvailableDevicesStatus);
+        Assert.Equal("Previously selected device \"Zephyr\" is not currently available.", viewModel.LastMessage);
+    }
+
+    [Fact]
+    public async Task PickingAnotherDeviceConnectsToIt()
+    {
+        using var app = new AppHarness();
+        app.Pair("hr-a", "Alpha");
+        var beta = app.Pair("hr-b", "Beta");
+        var viewModel = app.Start();
+        await viewModel.InitializeAsync();
+
+        viewModel.OscConfiguration.SelectedDevice = viewModel.AvailableDevices.Single(device => device.Id == "hr-b");
+
+        beta.Notify(0x06, 0x64);
+        Assert.Equal("/avatar/parameters/HR int 100", await app.ReceiveOscAsync());
+        Assert.True(viewModel.HasUnsavedSettingsChanges);
+    }
+
+    [Fact]
+    public async Task TestModeCanBeSwitchedOnAndOffAtRunTime()
+    {
+        using var app = new AppHarness();
+        var sensor = app.Pair("hr-a", "Alpha");
+        var viewModel = app.Start();
+        await viewModel.InitializeAsync();
+
+        viewModel.OscConfiguration.UseTestMode = true;
+        Assert.Equal("/avatar/parameters/HR int 72", await app.ReceiveOscAsync());
+        Assert.Equal("Built-in test generator", viewModel.RuntimeModeText);
+
+        viewModel.OscConfiguration.UseTestMode = false;
+        sensor.Notify(0x06, 0x78);
+        Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 120"));
+        Assert.Equal("Bluetooth sensor", viewModel.RuntimeModeText);
+    }
+
+    [Fact]
+    public async Task DisconnectPausesStreamingAndReconnectResumesIt()
+    {
+        using var app = new AppHarness();
+        var sensor = app.Pair("hr-a", "Alpha");
+        var viewModel = app.Start();
+        await viewModel.InitializeAsync();
+        sensor.Notify(0x06, 0x78);
+        await AppHarness.WaitUntil(() => viewModel.DisconnectCommand.CanExecute(null));
+
+        viewModel.DisconnectCommand.Execute(null);
+        Assert.Equal("Paused", viewModel.ConnectionState);
+        Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HRPercent float 0.5"));
+        sensor.Notify(0x06, 0x50);
+        Assert.Null(await app.ReceiveOscAsync(timeoutSeconds: 0.5));
+
+        viewModel.ReconnectCommand.Execute(null);
+        sensor.Notify(0x06, 0x50);
+        Assert.Equal("/avatar/parameters/HR int 80", await app.ReceiveOscAsync());
+    }
+
+    /// <summary>
+    /// Takes about 20 seconds: the watchdog checks every ten seconds for a gap over ten seconds.
+    /// </summary>
+    [Fact]
+    public async Task WatchdogAndAutomaticRecoveryRestartALostSensor()
+    {
+        using var app = new AppHarness(settings =>
+        {
+            settings.AutomaticRecoveryErrorThreshold = 1;
+            settings.AutomaticRecoveryReconnectDelaySeconds = 1;
+        });
+        var sensor = app.Pair("hr-a", "Alpha");
+        var viewModel = app.Start();
+        await viewModel.InitializeAsync();
+        sensor.Notify(0x06, 0x78);
+        await AppHarness.WaitUntil(() => viewModel.ConnectionState == "Streaming");
+
+        sensor.Unpair();
+        await AppHarness.WaitUntil(() => app.ReadLog().Contains("Automatic reconnect started."), timeoutSeconds: 30);
+        var log = app.ReadLog();
+        Assert.Contains("No heart rate updates were received for 10 seconds. Restarting the sensor connection.", log);
+        Assert.Contains("[RECOVERY] Sensor read errors in the last 3 minutes: 1/1.", log);
+
+        sensor.Pair();
+        await AppHarness.WaitUntil(() => app.ReadLog().Contains("Automatic reconnect command completed."));
+        sensor.Notify(0x06, 0x78);
+        Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 120"));
     }
 }
