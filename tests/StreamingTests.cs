@@ -205,4 +205,34 @@ public sealed class StreamingTests
         sensor.Notify(0x06, 0x78);
         Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 120"));
     }
+
+    /// <summary>
+    /// Takes about 20 seconds, as above. Recovery turned off during the reconnect delay stops the
+    /// cycle, and the user can then reconnect by hand.
+    /// </summary>
+    [Fact]
+    public async Task RecoveryTurnedOffDuringItsDelayLeavesReconnectAvailable()
+    {
+        using var app = new AppHarness(settings =>
+        {
+            settings.AutomaticRecoveryErrorThreshold = 1;
+            settings.AutomaticRecoveryReconnectDelaySeconds = 3;
+        });
+        var sensor = app.Pair("hr-a", "Alpha");
+        var viewModel = app.Start();
+        await viewModel.InitializeAsync();
+        sensor.Notify(0x06, 0x78);
+        await AppHarness.WaitUntil(() => viewModel.ConnectionState == "Streaming");
+
+        sensor.Unpair();
+        await AppHarness.WaitUntil(() => app.ReadLog().Contains("Automatic disconnect completed."), timeoutSeconds: 30);
+        viewModel.AppearanceRecovery.EnableAutomaticRecovery = false;
+        await AppHarness.WaitUntil(() => viewModel.ReconnectCommand.CanExecute(null));
+        Assert.Equal("Connection issue", viewModel.ConnectionState);
+
+        sensor.Pair();
+        viewModel.ReconnectCommand.Execute(null);
+        sensor.Notify(0x06, 0x50);
+        Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 80"));
+    }
 }

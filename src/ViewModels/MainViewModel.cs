@@ -923,6 +923,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
                 _activityLogWriter.WriteDiagnostic(
                     "RECOVERY",
                     "Automatic recovery stopped before reconnect because the runtime state changed.");
+                // The sensor is already cleaned up, so Reconnect is offered to start it again.
+                ApplyConnectionUiState("Connection issue", true, false, true, false);
                 return;
             }
 
@@ -943,6 +945,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
         {
             _activityLogWriter.WriteException("Automatic recovery failed", exception);
             SetLastMessage("Automatic recovery failed: " + exception.Message);
+            ApplyConnectionUiState("Connection issue", true, false, true, false);
         }
         finally
         {
