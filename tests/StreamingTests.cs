@@ -3,6 +3,7 @@
  * two OSC messages and show in the view model, through connecting, battery, device list, device
  * and mode switches, pause and reconnect, and automatic recovery.
  */
+using HR_OSC_VRChat.Services;
 using Xunit;
 
 namespace HR_OSC_VRChat.Tests;
@@ -65,6 +66,20 @@ public sealed class StreamingTests
         await initialization.WaitAsync(TimeSpan.FromSeconds(10));
         sensor.Notify(0x06, 0x5A);
         Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 90"));
+    }
+
+    [Fact]
+    public async Task DisposingTheServiceDuringARetryDelayEndsTheConnectSequenceAsCanceled()
+    {
+        using var canceled = new CancellationTokenSource();
+        var service = new BluetoothHeartRateService("hr-gone", "Gone");
+
+        // No sensor is paired, so the first attempt fails at once and the sequence waits to retry.
+        var sequence = service.InitiateDefaultAsync(canceled.Token);
+        service.Dispose();
+        canceled.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sequence);
     }
 
     [Theory]

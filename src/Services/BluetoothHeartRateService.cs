@@ -190,8 +190,15 @@ namespace HR_OSC_VRChat.Services
                 WriteBleDiagnostic(
                     $"Connect sequence finished. Sequence={connectSequenceNumber}; " +
                     $"Canceled={cancellationToken.IsCancellationRequested}");
-                // Released on every exit path so the next queued connect sequence can proceed.
-                _connectGate.Release();
+                // Released on every exit path so the next queued connect sequence can proceed,
+                // unless Dispose has disposed the gate meanwhile; the lock keeps the two apart.
+                lock (_sync)
+                {
+                    if (!IsDisposed)
+                    {
+                        _connectGate.Release();
+                    }
+                }
             }
         }
 

@@ -949,9 +949,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
         }
         finally
         {
-            // Releases the gate and clears the in-progress flag on every path. Error counting
-            // starts again only once live data returns and the cooldown has passed.
-            if (hasRuntimeChangeGate)
+            // Releases the gate and clears the in-progress flag on every path, except that a gate
+            // already disposed by Dispose is left alone. Error counting starts again only once live
+            // data returns and the cooldown has passed.
+            if (hasRuntimeChangeGate && !_isDisposed)
             {
                 _runtimeChangeGate.Release();
             }
@@ -1452,7 +1453,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
             }
             finally
             {
-                _runtimeChangeGate.Release();
+                // Dispose may have disposed the gate while the operation ran.
+                if (!_isDisposed)
+                {
+                    _runtimeChangeGate.Release();
+                }
             }
         }
         catch (OperationCanceledException) when (_disposeCts.IsCancellationRequested)
