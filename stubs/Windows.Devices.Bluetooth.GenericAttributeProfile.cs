@@ -47,10 +47,12 @@ public static class GattCharacteristicUuids
 public sealed class GattDeviceService : IDisposable
 {
     private readonly SimulatedGattService _service;
+    private int _isDisposed;
 
     private GattDeviceService(SimulatedGattService service)
     {
         _service = service;
+        _service.Sensor.ChangeOpenServiceCount(1);
     }
 
     /// <summary>
@@ -91,8 +93,15 @@ public sealed class GattDeviceService : IDisposable
             _service.Characteristics.Where(characteristic => characteristic.Uuid == characteristicUuid).ToArray()));
     }
 
+    /// <summary>
+    /// Closes the service; only the first call counts.
+    /// </summary>
     public void Dispose()
     {
+        if (Interlocked.Exchange(ref _isDisposed, 1) == 0)
+        {
+            _service.Sensor.ChangeOpenServiceCount(-1);
+        }
     }
 }
 

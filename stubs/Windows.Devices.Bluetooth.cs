@@ -2,9 +2,10 @@
  * Stand-in for the Windows SDK's Windows.Devices.Bluetooth namespace, which Linux lacks, and for
  * the paired sensors Windows would know of. BluetoothCacheMode is the SDK's type.
  * SimulatedHeartRateSensor is not: it is the stand-in's own sensor, which tests pair, unpair and
- * make notify. A paired sensor offers a Heart Rate GATT service under its id and, when it has a
- * battery level, a Battery GATT service under its id plus "#Battery"; enumeration and
- * GattDeviceService.FromIdAsync see only the services of sensors paired right now.
+ * make notify, and which counts its open GATT services. A paired sensor offers a Heart Rate GATT
+ * service under its id and, when it has a battery level, a Battery GATT service under its id plus
+ * "#Battery"; enumeration and GattDeviceService.FromIdAsync see only the services of sensors
+ * paired right now.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -36,6 +37,7 @@ public sealed class SimulatedHeartRateSensor
     private readonly string? _address;
     private readonly GattCharacteristic _heartRateMeasurement;
     private readonly SimulatedGattService[] _services;
+    private int _openServiceCount;
 
     /// <summary>
     /// A null battery level leaves the sensor without a battery service.
@@ -67,6 +69,17 @@ public sealed class SimulatedHeartRateSensor
                 return PairedSensors.Contains(this);
             }
         }
+    }
+
+    /// <summary>
+    /// This sensor's GATT services that were opened and not yet disposed; Windows holds a GATT
+    /// session to the sensor while any is open.
+    /// </summary>
+    public int OpenServiceCount => Volatile.Read(ref _openServiceCount);
+
+    internal void ChangeOpenServiceCount(int change)
+    {
+        Interlocked.Add(ref _openServiceCount, change);
     }
 
     public void Pair()

@@ -82,6 +82,19 @@ public sealed class StreamingTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sequence);
     }
 
+    [Fact]
+    public async Task AConnectCanceledAfterOpeningTheHeartRateServiceClosesIt()
+    {
+        using var app = new AppHarness();
+        var sensor = app.Pair("hr-a", "Alpha");
+        using var canceled = new CancellationTokenSource();
+        var service = new BluetoothHeartRateService(null, null, new CancelingSink(canceled, "Heart rate characteristic query completed."));
+
+        await service.InitiateDefaultAsync(canceled.Token);
+
+        Assert.Equal(0, sensor.OpenServiceCount);
+    }
+
     [Theory]
     [InlineData(true, "75%")]
     [InlineData(false, "N/A")]
@@ -249,5 +262,26 @@ public sealed class StreamingTests
         viewModel.ReconnectCommand.Execute(null);
         sensor.Notify(0x06, 0x50);
         Assert.True(await app.ReceivesOscAsync("/avatar/parameters/HR int 80"));
+    }
+
+    /// <summary>
+    /// A verbose diagnostics sink that cancels a connect sequence at the step whose log line it
+    /// is given.
+    /// </summary>
+    private sealed class CancelingSink(CancellationTokenSource source, string step) : IRuntimeDiagnosticsSink
+    {
+        public bool IsVerboseBluetoothDiagnosticsEnabled => true;
+
+        public void WriteDiagnostic(string category, string message)
+        {
+            if (message.Contains(step, StringComparison.Ordinal))
+            {
+                source.Cancel();
+            }
+        }
+
+        public void WriteException(string context, Exception exception)
+        {
+        }
     }
 }

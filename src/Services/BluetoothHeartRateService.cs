@@ -302,8 +302,12 @@ namespace HR_OSC_VRChat.Services
             }
 
             // Checked once more before the battery lookup and notification setup, the last steps
-            // before resources are handed over.
-            cancellationToken.ThrowIfCancellationRequested();
+            // before resources are handed over; the just-opened service is disposed first.
+            if (cancellationToken.IsCancellationRequested)
+            {
+                service.Dispose();
+                cancellationToken.ThrowIfCancellationRequested();
+            }
 
             GattDeviceService? batteryService = null;
             GattCharacteristic? batteryPollingCharacteristic = null;
