@@ -185,6 +185,19 @@ public sealed class StreamingTests
     }
 
     [Fact]
+    public async Task SwitchingToTestModeEndsTheReplacedSensorsRetries()
+    {
+        using var app = new AppHarness();
+        var viewModel = app.Start();
+        var initialization = viewModel.InitializeAsync();
+        await AppHarness.WaitUntil(() => viewModel.ConnectionState == "Connection issue");
+
+        viewModel.OscConfiguration.UseTestMode = true;
+
+        await initialization.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task DisconnectPausesStreamingAndReconnectResumesIt()
     {
         using var app = new AppHarness();

@@ -112,9 +112,9 @@ namespace HR_OSC_VRChat.Services
         public bool IsDisposed { get; private set; }
 
         /// <summary>
-        /// Returns normally once an attempt succeeds or when the token is canceled during an
-        /// attempt; a failure is never rethrown, and the loop keeps trying every 2.5 seconds
-        /// instead.
+        /// Returns normally once an attempt succeeds, when the token is canceled during an attempt,
+        /// or once the service is disposed; a failure is never rethrown, and the loop keeps trying
+        /// every 2.5 seconds instead.
         /// </summary>
         public async Task InitiateDefaultAsync(CancellationToken cancellationToken)
         {
@@ -130,7 +130,7 @@ namespace HR_OSC_VRChat.Services
             try
             {
                 var attemptNumber = 0;
-                while (!cancellationToken.IsCancellationRequested)
+                while (!cancellationToken.IsCancellationRequested && !IsDisposed)
                 {
                     attemptNumber++;
                     WriteBleDiagnostic(
