@@ -332,7 +332,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
     /// or delay. For example, a window of 0 minutes while typing is treated as 1 minute, and a
     /// threshold of 0 as 1.
     /// </summary>
-    private int EffectiveAutomaticRecoveryErrorThreshold => Math.Max(1, AutomaticRecoveryErrorThreshold);
+    private int EffectiveAutomaticRecoveryErrorThreshold => Math.Max(MinAutomaticRecoveryErrorThreshold, AutomaticRecoveryErrorThreshold);
     private TimeSpan AutomaticRecoveryErrorWindowDuration =>
         TimeSpan.FromMinutes(Math.Max(MinAutomaticRecoveryWindowMinutes, AutomaticRecoveryWindowMinutes));
     private TimeSpan AutomaticRecoveryCooldownDuration =>
