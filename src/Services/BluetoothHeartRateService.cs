@@ -55,8 +55,8 @@ namespace HR_OSC_VRChat.Services
         /// </summary>
         private static readonly string[] DeviceIdentityProperties =
         [
-            "System.Devices.ContainerId",
-            "System.Devices.Aep.DeviceAddress"
+            ContainerIdPropertyKey,
+            DeviceAddressPropertyKey
         ];
         private readonly string? _targetDeviceId;
         private readonly string? _targetDeviceName;
