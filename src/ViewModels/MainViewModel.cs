@@ -2163,7 +2163,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
     /// </summary>
     private void UpdateUnsavedSettingsState()
     {
-        var hasUnsavedOscSettings =
+        var hasUnsavedEditableSettings =
             SelectedTheme != _savedThemeMode ||
             VrChatPort != _savedVrChatPort ||
             !string.Equals(HrIntAddress.Trim(), _savedHrIntAddress, StringComparison.Ordinal) ||
@@ -2178,7 +2178,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, INotifyDataEr
             EnableVerboseBluetoothDiagnostics != _savedEnableVerboseBluetoothDiagnostics ||
             (!_forceTestMode && UseTestMode != _savedUseTestMode);
 
-        HasUnsavedSettingsChanges = hasUnsavedOscSettings || _isDeviceSelectionDirty;
+        HasUnsavedSettingsChanges = hasUnsavedEditableSettings || _isDeviceSelectionDirty;
     }
 
     /// <summary>
